@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using UnityEditor.DeploymentTargets;
 using UnityEditor.Modules;
@@ -126,19 +125,13 @@ namespace UnityEditor.Android
             }
             else
             {
-                var output = device.Exec(new[] { "install", "-r", "\"" + properties.InstallPath + "\"" },
+                device.Exec(new[] { "install", "-r", "\"" + properties.InstallPath + "\"" },
                     "Unable to install " + properties.InstallPath + " on device " + device.Id + ".");
-                // Older adb versions report a failed install with exit code 0.
-                if (output.Contains("Failure ["))
-                    throw new ApplicationException("Unable to install " + properties.InstallPath + " on device " + device.Id + ". " + output.Trim());
             }
 
             var component = properties.PackageName + "/" + properties.ActivityWithLaunchIntent;
-            var started = device.Exec(new[] { "shell", "am", "start", "-n", component },
+            device.Exec(new[] { "shell", "am", "start", "-n", component },
                 "Unable to start " + component + " on device " + device.Id + ".");
-            // am start reports a missing activity on its output, with exit code 0 on many devices.
-            if (started.Contains("Error:"))
-                throw new ApplicationException("Unable to start " + component + " on device " + device.Id + ". " + started.Trim());
         }
 
         private static ADB GetADB(IDeploymentTargetsMainThreadContext context)

@@ -1,5 +1,4 @@
 using System.Linq;
-using UnityEditor.DeploymentTargets;
 using UnityEditor.Modules;
 using UnityEditorInternal;
 

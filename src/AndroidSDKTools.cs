@@ -29,11 +29,7 @@ namespace UnityEditor.Android
         /// </summary>
         public static AndroidSDKTools GetInstance()
         {
-            var root = AndroidSDKRoot.GetInstance();
-            var directory = root.GetRootDirectory();
-            if (s_Instance != null && s_Instance.m_SDKRoot == directory)
-                return s_Instance;
-            return s_Instance = root.Validate(directory) ? new AndroidSDKTools(directory) : null;
+            return Utils.GetTool(ref s_Instance, AndroidSDKRoot.GetInstance(), t => t.m_SDKRoot, d => new AndroidSDKTools(d));
         }
 
         public static AndroidSDKTools GetInstanceOrThrow()
@@ -86,11 +82,7 @@ namespace UnityEditor.Android
 
         public static AndroidNDKTools GetInstance()
         {
-            var root = AndroidNDKRoot.GetInstance();
-            var directory = root.GetRootDirectory();
-            if (s_Instance != null && s_Instance.m_NDKRoot == directory)
-                return s_Instance;
-            return s_Instance = root.Validate(directory) ? new AndroidNDKTools(directory) : null;
+            return Utils.GetTool(ref s_Instance, AndroidNDKRoot.GetInstance(), t => t.m_NDKRoot, d => new AndroidNDKTools(d));
         }
 
         public static AndroidNDKTools GetInstanceOrThrow()
@@ -152,11 +144,7 @@ namespace UnityEditor.Android
 
         public static AndroidJavaTools GetInstance()
         {
-            var root = AndroidJavaRoot.GetInstance();
-            var directory = root.GetRootDirectory();
-            if (s_Instance != null && s_Instance.m_JavaRoot == directory)
-                return s_Instance;
-            return s_Instance = root.Validate(directory) ? new AndroidJavaTools(directory) : null;
+            return Utils.GetTool(ref s_Instance, AndroidJavaRoot.GetInstance(), t => t.m_JavaRoot, d => new AndroidJavaTools(d));
         }
 
         public static AndroidJavaTools GetInstanceOrThrow()

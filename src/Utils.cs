@@ -75,6 +75,18 @@ namespace UnityEditor.Android
         }
 
         /// <summary>
+        /// The cached tool while it belongs to the root's folder, else a new one for that folder
+        /// when it validates.
+        /// </summary>
+        internal static T GetTool<T>(ref T instance, AndroidRoot root, Func<T, string> directoryOf, Func<string, T> create) where T : class
+        {
+            var directory = root.GetRootDirectory();
+            if (instance == null || directoryOf(instance) != directory)
+                instance = root.Validate(directory) ? create(directory) : null;
+            return instance;
+        }
+
+        /// <summary>
         /// The tool of the root's folder. When it is not found and a person is at the controls,
         /// the root asks for a folder; a chosen one is stored and tried.
         /// </summary>

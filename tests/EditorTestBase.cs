@@ -60,12 +60,9 @@ namespace AndroidExtensions.Tests
             Directory.Delete(TempDir, true);
         }
 
-        static string FindRepoRoot()
+        static string FindRepoRoot([System.Runtime.CompilerServices.CallerFilePath] string sourceFile = "")
         {
-            var dir = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "editor")))
-                dir = Path.GetDirectoryName(dir);
-            return dir;
+            return Path.GetDirectoryName(Path.GetDirectoryName(sourceFile));
         }
 
         /// <summary>Writes an executable shell script.</summary>

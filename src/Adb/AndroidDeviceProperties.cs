@@ -31,10 +31,5 @@ namespace UnityEditor.Android.Adb
                 return m_Values.TryGetValue(key, out value) ? value : "";
             }
         }
-
-        public bool Contains(string key)
-        {
-            return m_Values.ContainsKey(key);
-        }
     }
 }
