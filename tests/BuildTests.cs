@@ -64,6 +64,11 @@ namespace AndroidExtensions.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(mapping));
             File.WriteAllText(mapping, "a -> b");
             var apk = Path.Combine(Out, "Game.apk");
+            // Only the size header of a banner PNG: the imprinted banner is written as a whole PNG.
+            PlayerSettings.Android.androidTVCompatibility = true;
+            var banner = Path.Combine(Staging, "res", "drawable-xhdpi", "app_banner.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(banner));
+            File.WriteAllBytes(banner, new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 1, 64, 0, 0, 0, 180 });
 
             var properties = (AndroidBuildProperties)Build(apk, BuildOptions.None,
                 "Data/Managed/Assembly-CSharp.dll", "Data/Managed/Assembly-CSharp.dll.mdb", "libs/arm64-v8a/libmono.so",
@@ -85,6 +90,10 @@ namespace AndroidExtensions.Tests
             // Security build: the user assembly is protected and the protect runtime shipped.
             Assert.StartsWith("UPR1", File.ReadAllText(Path.Combine(managed, "Assembly-CSharp.dll")));
             Assert.True(File.Exists(Path.Combine(Staging, "libs", "arm64-v8a", "libprotectruntime.so")));
+            var bannerTexture = new UnityEngine.Texture2D(2, 2);
+            Assert.True(bannerTexture.LoadImage(File.ReadAllBytes(banner)));
+            Assert.Equal((320, 180), (bannerTexture.width, bannerTexture.height));
+            Assert.EndsWith("IEND\u00aeB`\u0082", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(banner)));
             var upload = Assert.Single(CrashReporting.Uploads);
             Assert.Contains(upload.files, f => f.EndsWith("symbols/arm64-v8a/libunity.sym.so"));
             Assert.Contains("Building Player: Build native Unity binary: Linking native Unity binary for ARM64...", EditorUtility.ProgressBarTexts);

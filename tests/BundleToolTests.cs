@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.IO.Compression;
+using UnityEditor;
 using UnityEditor.Android;
 using Xunit;
 
@@ -38,6 +39,20 @@ namespace AndroidExtensions.Tests
 
             Assert.Throws<BundleToolException>(() => BundleToolWrapper.CheckApksSize(java, staging));
             Assert.Throws<BundleToolException>(() => BundleToolWrapper.InstallApks(java, adb, staging, new AndroidDevice(adb, "dev")));
+        }
+
+        [Fact]
+        public void CustomKeystoreMustExistToSign()
+        {
+            PlayerSettings.Android.useCustomKeystore = true;
+            PlayerSettings.Android.keystoreName = "missing.keystore";
+            var staging = Directory.CreateDirectory(Path.Combine(TempDir, "staging")).FullName;
+
+            var e = Assert.Throws<BundleToolException>(() => BundleToolWrapper.BuildApks(
+                AndroidJavaTools.GetInstanceOrThrow(), AndroidSDKTools.GetInstanceOrThrow(), Path.Combine(TempDir, "Game.aab"), staging));
+
+            Assert.StartsWith("Problem with signing APKs file", e.Message);
+            Assert.Contains("missing.keystore", e.Message);
         }
 
         [Fact]

@@ -28,6 +28,26 @@ namespace AndroidExtensions.Tests
         static string Full(string path) => Path.GetFullPath(path).TrimEnd('/');
 
         [Fact]
+        public void KeystoreInTheOldDedicatedFolderIsNamedByItsFullPath()
+        {
+            var project = Directory.GetCurrentDirectory();
+            var other = Directory.CreateDirectory(Path.Combine(TempDir, "keys")).FullName;
+            AndroidExternalToolsSettings.keystoresDedicatedLocation = project;
+            PlayerSettings.Android.keystoreName = "user.keystore";
+
+            AndroidExternalToolsSettings.keystoresDedicatedLocation = Path.Combine(TempDir, "missing");
+            Assert.Equal(project, AndroidExternalToolsSettings.keystoresDedicatedLocation);
+
+            AndroidExternalToolsSettings.keystoresDedicatedLocation = other;
+            Assert.Equal(other, AndroidExternalToolsSettings.keystoresDedicatedLocation);
+            Assert.Equal(Path.Combine(project, "user.keystore"), PlayerSettings.Android.keystoreName);
+
+            PlayerSettings.Android.keystoreName = "../elsewhere.keystore";
+            AndroidExternalToolsSettings.keystoresDedicatedLocation = project;
+            Assert.Equal("../elsewhere.keystore", PlayerSettings.Android.keystoreName);
+        }
+
+        [Fact]
         public void EmbeddedToolFoldersComeFromTheEditorInstallAndValidate()
         {
             Assert.Equal(Full(Path.Combine(AndroidPlayer, "SDK")), Full(AndroidExternalToolsSettings.sdkRootPath));

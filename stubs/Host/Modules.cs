@@ -25,11 +25,7 @@ namespace UnityEditor.Modules
         public BuildTarget target;
         public string stagingArea;
         public string stagingAreaData;
-        public string stagingAreaDataManaged;
-        public string playerPackage;
         public string installPath;
-        public string companyName;
-        public string productName;
         public BuildOptions options;
         public RuntimeClassRegistry usedClassRegistry;
         public BuildReport report;

@@ -13,7 +13,6 @@ namespace UnityEditor
     public static partial class PlayerSettings
     {
         public static string productName { get; set; }
-        public static string companyName { get; set; }
         public static string applicationIdentifier { get; set; }
         public static bool openGLRequireES31 { get; set; }
         public static bool openGLRequireES31AEP { get; set; }
@@ -31,7 +30,6 @@ namespace UnityEditor
         public static void Reset()
         {
             productName = "Product";
-            companyName = "Company";
             applicationIdentifier = "com.company.product";
             openGLRequireES31 = openGLRequireES31AEP = openGLRequireES32 = false;
             scriptingRuntimeVersion = ScriptingRuntimeVersion.Latest;
@@ -108,11 +106,9 @@ namespace UnityEditor
     {
         public static AndroidBuildSystem androidBuildSystem { get; set; }
         public static bool buildAppBundle { get; set; }
-        public static bool development { get; set; }
         public static AndroidMinification androidReleaseMinification { get; set; }
         public static AndroidMinification androidDebugMinification { get; set; }
         public static bool instantGame { get; set; }
-        public static bool exportAsGoogleAndroidProject { get; set; }
 
         static readonly Dictionary<string, string> s_PlatformSettings = new Dictionary<string, string>();
 
@@ -121,7 +117,7 @@ namespace UnityEditor
         public static void Reset()
         {
             androidBuildSystem = AndroidBuildSystem.Gradle;
-            buildAppBundle = development = instantGame = exportAsGoogleAndroidProject = false;
+            buildAppBundle = instantGame = false;
             androidReleaseMinification = androidDebugMinification = AndroidMinification.None;
             s_PlatformSettings.Clear();
         }
@@ -147,7 +143,6 @@ namespace UnityEditor
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
         public static void SetInt(string key, int value) => s_Values[key] = value;
         public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void DeleteKey(string key) => s_Values.Remove(key);
         public static void DeleteAll() => s_Values.Clear();
     }
 
@@ -211,10 +206,6 @@ namespace UnityEditorInternal.VR
     {
         public static readonly HashSet<BuildTargetGroup> VREnabledGroups = new HashSet<BuildTargetGroup>();
         public static bool GetVREnabledOnTargetGroup(BuildTargetGroup group) => VREnabledGroups.Contains(group);
-        public static void SetVREnabledOnTargetGroup(BuildTargetGroup group, bool value)
-        {
-            if (value) VREnabledGroups.Add(group); else VREnabledGroups.Remove(group);
-        }
     }
 }
 
