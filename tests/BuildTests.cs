@@ -121,10 +121,10 @@ namespace AndroidExtensions.Tests
             Zip(aab, "base/manifest/AndroidManifest.xml", "<manifest package=\"com.company.product\"/>");
 
             Build(aab, BuildOptions.None, "Data/Managed/Metadata/global-metadata.dat", "libs/arm64-v8a/libil2cpp.so",
-                "coreassetpack/bin/Data/data.unity3d");
+                "coreassetpack/bin/Data/data.bundle");
 
             var pack = Path.Combine(Staging, "PlayAssetPacks", "DataAssetPack");
-            Assert.True(File.Exists(Path.Combine(pack, "src", "main", "assets", "bin", "Data", "data.unity3d")));
+            Assert.True(File.Exists(Path.Combine(pack, "src", "main", "assets", "bin", "Data", "data.bundle")));
             Assert.Contains("deliveryType = \"install-time\"", File.ReadAllText(Path.Combine(pack, "build.gradle")));
             var sizeDialog = Assert.Single(EditorUtility.ShownDialogs, d => d.title == "App Bundle size warning");
             Assert.Equal("Compute sizes", sizeDialog.ok);

@@ -54,7 +54,6 @@ namespace UnityEditor.Utils
             _process.BeginErrorReadLine();
         }
 
-        public bool HasExited => _process.HasExited;
         public int ExitCode => _process.ExitCode;
 
         public void WaitForExit() => _process.WaitForExit();
@@ -71,12 +70,6 @@ namespace UnityEditor.Utils
         public string[] GetErrorOutput() { lock (m_Error) return m_Error.ToArray(); }
         public string GetStandardOutputAsString() => string.Concat(GetStandardOutput().Select(l => l + "\n"));
         public string GetErrorOutputAsString() => string.Concat(GetErrorOutput().Select(l => l + "\n"));
-
-        public void Kill()
-        {
-            try { _process.Kill(true); }
-            catch (InvalidOperationException) { }
-        }
 
         public void Dispose()
         {
