@@ -40,14 +40,6 @@ namespace AndroidExtensions.Tests
             return properties;
         }
 
-        static void Zip(string path, params string[] nameAndText)
-        {
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-                for (var i = 0; i < nameAndText.Length; i += 2)
-                    using (var writer = new StreamWriter(zip.CreateEntry(nameAndText[i]).Open()))
-                        writer.Write(nameAndText[i + 1]);
-        }
-
         bool Logged(string text) => UnityEngine.Debug.Messages.Any(m => m.text.Contains(text));
 
         [Fact]

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.IO.Compression;
 using UnityEditor;
 using UnityEditor.Android;
 using Xunit;
@@ -13,13 +12,7 @@ namespace AndroidExtensions.Tests
         public void BuildsApksOfABundleAndReportsTheirSizes()
         {
             var aab = Path.Combine(TempDir, "Game.aab");
-            using (var zip = ZipFile.Open(aab, ZipArchiveMode.Create))
-            {
-                using (var w = new StreamWriter(zip.CreateEntry("base/manifest/AndroidManifest.xml").Open()))
-                    w.Write("<manifest package=\"com.example.game\"/>");
-                using (var w = new StreamWriter(zip.CreateEntry("base/dex/classes.dex").Open()))
-                    w.Write("dex");
-            }
+            Zip(aab, "base/manifest/AndroidManifest.xml", "<manifest package=\"com.example.game\"/>", "base/dex/classes.dex", "dex");
             var staging = Directory.CreateDirectory(Path.Combine(TempDir, "staging")).FullName;
             var java = AndroidJavaTools.GetInstanceOrThrow();
 

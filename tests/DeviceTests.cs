@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using UnityEditor;
@@ -159,14 +158,8 @@ namespace AndroidExtensions.Tests
         {
             var dir = CreateDevice("dev");
             var installPath = Path.Combine(TempDir, appBundle ? "Game.aab" : "Game.apk");
-            using (var zip = ZipFile.Open(installPath, ZipArchiveMode.Create))
-            {
-                var prefix = appBundle ? "base/manifest/" : "";
-                using (var w = new StreamWriter(zip.CreateEntry(prefix + "AndroidManifest.xml").Open()))
-                    w.Write("<manifest package=\"com.example.game\"/>");
-                using (var w = new StreamWriter(zip.CreateEntry(appBundle ? "base/dex/classes.dex" : "classes.dex").Open()))
-                    w.Write("dex");
-            }
+            Zip(installPath, (appBundle ? "base/manifest/" : "") + "AndroidManifest.xml", "<manifest package=\"com.example.game\"/>",
+                appBundle ? "base/dex/classes.dex" : "classes.dex", "dex");
             var properties = new AndroidBuildProperties
             {
                 PackageName = "com.example.game",

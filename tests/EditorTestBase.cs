@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using UnityEditor;
 using UnityEditor.Android;
 using UnityEditorInternal;
@@ -87,6 +88,15 @@ namespace AndroidExtensions.Tests
             File.WriteAllText(Path.Combine(dir, "gles"), "GLES: Vendor, Renderer, " + gles + "\n");
             File.WriteAllText(Path.Combine(dir, "log"), "");
             return dir;
+        }
+
+        /// <summary>Writes a zip (an APK, App Bundle) of the given entry names and texts.</summary>
+        protected static void Zip(string path, params string[] nameAndText)
+        {
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                for (var i = 0; i < nameAndText.Length; i += 2)
+                    using (var writer = new StreamWriter(zip.CreateEntry(nameAndText[i]).Open()))
+                        writer.Write(nameAndText[i + 1]);
         }
 
         /// <summary>Runs a program to its end and returns its standard output.</summary>
