@@ -192,12 +192,19 @@ namespace AndroidExtensions.Tests
         [Fact]
         public void PatchBuildIsRefusedForADeviceWithoutThePackage()
         {
+            // The device listed first has the package without native libraries, so its lib folder
+            // can't be listed: that device is skipped and the next one is still checked.
+            CreateDevice("aliblessdevice");
+            var apk = Path.Combine(TempDir, "installed.apk");
+            Zip(apk, "AndroidManifest.xml", "<manifest package=\"com.company.product\"/>");
+            Run(Path.Combine(AndroidPlayer, "SDK", "platform-tools", "adb"), "-s aliblessdevice install -r " + apk);
             CreateDevice("emptydevice");
 
             var e = Assert.Throws<BuildFailedException>(() =>
                 Build(Path.Combine(Out, "Game.apk"), BuildOptions.PatchPackage, "Data/Managed/Assembly-CSharp.dll"));
 
-            Assert.Contains("Failed to find package com.company.product", e.Message);
+            Assert.Contains("Failed to find package com.company.product on device (targetId: emptydevice)", e.Message);
+            Assert.True(Logged("Failed to validate contents of a package 'com.company.product', lib path '/data/app/com.company.product-1/lib'"));
             Assert.False(Directory.Exists(Path.Combine(DevicesDir, "emptydevice", "fs", "sdcard", "Android")));
         }
     }

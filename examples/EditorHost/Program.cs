@@ -41,6 +41,12 @@ class EditorHost
         var context = devices.GetMainThreadContext(true);
         foreach (var target in devices.GetKnownTargets(context))
         {
+            // The editor asks only ready devices for their info.
+            if (target.status != UnityEditor.DeploymentTargets.DeploymentTargetStatus.Ready)
+            {
+                Console.WriteLine("{0} [{1}] not ready", target.id, target.status);
+                continue;
+            }
             var info = devices.GetTargetInfo(context, target.id);
             var check = info.CheckTarget(properties.GetTargetRequirements());
             Console.WriteLine("{0} [{1}] {2}", info.GetDisplayName(), target.status,

@@ -5,8 +5,9 @@ using UnityEditorInternal;
 namespace UnityEditor.Android.Il2Cpp
 {
     /// <summary>
-    /// Tells the host's registration writer which target and which prebuilt libraries it writes
-    /// for. The static libraries themselves are linked by BuildSharedLibrary.
+    /// Tells the host's registration writer the build target, the engine's il2cpp library folder
+    /// and the build report. The device type and static libraries it is handed are not used, and
+    /// nothing links those libraries.
     /// </summary>
     internal class AndroidIl2CppPlatformProvider : BaseIl2CppPlatformProvider
     {

@@ -106,11 +106,11 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                     catch (Exception ex)
                     {
                         // Some devices have known issues with ls -R (for example Video Fit) so lets make this step non blocking
-                        Debug.LogWarning("Failed to validate contents of a package '$" + PlayerSettings.applicationIdentifier + "', " +
-                            "lib path '$" + packageLibPath + "', error:\n$" + ex.Message);
+                        Debug.LogWarning("Failed to validate contents of a package '" + PlayerSettings.applicationIdentifier + "', " +
+                            "lib path '" + packageLibPath + "', error:\n" + ex.Message);
 
-                        // return ends the task, so remaining devices are not validated at all.
-                        return;
+                        // Skip the lib checks for this device and go on with the next one.
+                        continue;
                     }
 
                     Console.WriteLine("Displaying " + packageLibPath + " on " + deviceInfo.Device.Id + " contents:");
