@@ -70,14 +70,7 @@ namespace UnityEditor.Android
         public string Run(string[] command, string errorMsg)
         {
             StartServer();
-            var psi = new ProcessStartInfo
-            {
-                FileName = GetADBPath(),
-                Arguments = string.Join(" ", command),
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            return Command.Run(psi, null, errorMsg);
+            return Command.Run(GetADBPath(), string.Join(" ", command), null, errorMsg);
         }
 
         /// <summary>

@@ -166,14 +166,8 @@ namespace UnityEditor.Android
         /// </summary>
         public string RunJava(string args, string workingDir, System.Action<string> progress, string error)
         {
-            var psi = new System.Diagnostics.ProcessStartInfo
-            {
-                FileName = Paths.Combine(m_JavaRoot, "bin", Utils.Exe("java")),
-                Arguments = string.Format("-Xmx{0}M {1}", PreferredHeapSizeForJVM, args),
-                WorkingDirectory = workingDir ?? string.Empty,
-                CreateNoWindow = true
-            };
-            var output = Command.Run(psi, null, error);
+            var output = Command.Run(Paths.Combine(m_JavaRoot, "bin", Utils.Exe("java")),
+                string.Format("-Xmx{0}M {1}", PreferredHeapSizeForJVM, args), workingDir, error);
             if (progress != null)
             {
                 foreach (var line in output.Split(new[] { '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries))
