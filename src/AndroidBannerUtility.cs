@@ -89,6 +89,12 @@ namespace UnityEditor.Android
 
             // Export
             File.WriteAllBytes(dstPath, renderedBanner.EncodeToPNG());
+
+            // Release the textures and the material made for the imprint
+            Object.DestroyImmediate(renderTexture);
+            Object.DestroyImmediate(renderedBanner);
+            Object.DestroyImmediate(bannerTexture);
+            Object.DestroyImmediate(bannerMaterial);
         }
     }
 }

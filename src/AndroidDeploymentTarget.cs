@@ -43,8 +43,10 @@ namespace UnityEditor.Android
 
 		internal override void Stop()
 		{
-			// Assumes Start ran first; the process field is otherwise null.
+			// Assumes Start ran first and Stop has not run since; the process field is otherwise null.
 			m_LogcatProcess.Kill();
+			m_LogcatProcess.Dispose();
+			m_LogcatProcess = null;
 		}
 
 		internal override void Clear()
@@ -54,10 +56,11 @@ namespace UnityEditor.Android
 			if (m_LogcatProcess != null)
 			{
 				m_LogcatProcess.Kill();
+				m_LogcatProcess.Dispose();
 				m_LogcatProcess = null;
 			}
 
-			Process eraseLog = StartADB(BuildLogcatArguments("-c"));
+			using Process eraseLog = StartADB(BuildLogcatArguments("-c"));
 			// WaitForExit takes milliseconds, so this waits at most 5 ms before restarting logcat.
 			eraseLog.WaitForExit(5);
 			if (logcatInstanceWasRunning)

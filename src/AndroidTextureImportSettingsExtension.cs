@@ -42,9 +42,9 @@ namespace UnityEditor.Android
                     overrideETC2FallbackOptions,
                     TextureImportPlatformSettings.kAndroidETC2FallbackOverrideValues);
 
-            // Writes only when the user picked something different, and applies it to every
-            // texture being edited.
-            if (EditorGUI.EndChangeCheck() && selectedValue != index)
+            // Writes whenever the user picks a value, even the one the first texture has, and
+            // applies it to every texture being edited.
+            if (EditorGUI.EndChangeCheck())
             {
                 platformSettings.SetAndroidETC2FallbackOverrideForAll((AndroidETC2FallbackOverride)TextureImportPlatformSettings.kAndroidETC2FallbackOverrideValues[selectedValue]);
             }

@@ -104,7 +104,7 @@ namespace UnityEditor.Android
 					Reset();
 
 				// Already populated
-				if (m_AvailableComponents.Count > 0 &&
+				if (m_AvailableComponents.Count > 0 ||
 				    m_InstalledComponents.Count > 0)
 					return;
 

@@ -146,6 +146,9 @@ namespace AndroidExtensions.Tests
                 logger.Stop();
             }
 
+            // Clearing the log of a stopped logger leaves it stopped.
+            logger.Clear();
+            WaitFor(() => File.ReadAllText(log) == "", "the device log cleared again");
             File.AppendAllText(log, "line three\n");
             Thread.Sleep(800);
             Assert.DoesNotContain("line three", lines);

@@ -24,6 +24,12 @@ namespace AndroidExtensions.Tests
             EditorGUILayout.PopupChoices.Enqueue((int)AndroidETC2FallbackOverride.Quality32BitDownscaled);
             extension.ShowImportSettings(new Editor(), settings);
             Assert.Equal(AndroidETC2FallbackOverride.Quality32BitDownscaled, settings.androidETC2FallbackOverride);
+
+            // Several textures with differing overrides all take the value the first one has.
+            settings.othersETC2FallbackOverride = new[] { AndroidETC2FallbackOverride.Quality32Bit };
+            EditorGUILayout.PopupChoices.Enqueue((int)AndroidETC2FallbackOverride.Quality32BitDownscaled);
+            extension.ShowImportSettings(new Editor(), settings);
+            Assert.Equal(new[] { AndroidETC2FallbackOverride.Quality32BitDownscaled }, settings.othersETC2FallbackOverride);
         }
 
         static void Prepare() =>

@@ -61,6 +61,21 @@ Available Packages:
         }
 
         [Fact]
+        public void SdkManagerListsOnceWhenNothingIsAvailable()
+        {
+            var sdk = Path.Combine(TempDir, "sdk");
+            var runs = Path.Combine(TempDir, "runs");
+            WriteScript(Path.Combine(sdk, "cmdline-tools", "latest", "bin", "sdkmanager"),
+                "echo run >> '" + runs + "'\ncat <<'LIST'\n" + ListOutput.Substring(0, ListOutput.IndexOf("Available")) + "LIST");
+            AndroidExternalToolsSettings.sdkRootPath = sdk;
+            var manager = SDKManager.GetInstance();
+
+            Assert.Equal(new Version(29, 0), manager.HighestVersionInstalled(Component.Platform));
+            Assert.True(manager.IsVersionInstalled(Component.Platform, "29"));
+            Assert.Single(File.ReadAllLines(runs));
+        }
+
+        [Fact]
         public void IconSupportFollowsTheStandInSdksHighestPlatform()
         {
             Assert.Equal(new Version(30, 0), SDKManager.GetInstance().HighestVersionInstalled(Component.Platform));

@@ -62,10 +62,9 @@ namespace UnityEditor
         {
             if (PopupChoices.Count == 0)
                 return selectedValue;
-            var chosen = PopupChoices.Dequeue();
-            if (chosen != selectedValue)
-                EditorGUI.MarkChanged();
-            return chosen;
+            // A pick from the menu is a change, even of the value shown.
+            EditorGUI.MarkChanged();
+            return PopupChoices.Dequeue();
         }
     }
 
@@ -80,9 +79,16 @@ namespace UnityEditor
             (int)AndroidETC2FallbackOverride.Quality32BitDownscaled,
         };
 
+        /// <summary>The first texture's override, which the popup shows.</summary>
         public AndroidETC2FallbackOverride androidETC2FallbackOverride { get; set; }
+        /// <summary>The overrides of the other textures edited with the first.</summary>
+        public AndroidETC2FallbackOverride[] othersETC2FallbackOverride { get; set; } = new AndroidETC2FallbackOverride[0];
 
-        public void SetAndroidETC2FallbackOverrideForAll(AndroidETC2FallbackOverride value) => androidETC2FallbackOverride = value;
+        public void SetAndroidETC2FallbackOverrideForAll(AndroidETC2FallbackOverride value)
+        {
+            androidETC2FallbackOverride = value;
+            System.Array.Fill(othersETC2FallbackOverride, value);
+        }
     }
 }
 

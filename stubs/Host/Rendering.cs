@@ -51,6 +51,8 @@ namespace UnityEngine
     {
         public string name { get; set; } = "";
         public override string ToString() => name;
+        /// <summary>Nothing is held for an object, so there is nothing to release.</summary>
+        public static void DestroyImmediate(Object obj) { }
     }
 
     public class Component : Object

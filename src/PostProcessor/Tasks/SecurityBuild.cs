@@ -63,7 +63,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
         /// </summary>
         bool CallProtectTool(string arguments, out string errorinfo)
         {
-            System.Diagnostics.Process p = new System.Diagnostics.Process();
+            using System.Diagnostics.Process p = new System.Diagnostics.Process();
             if(Application.platform == RuntimePlatform.OSXEditor)
             {
                 p.StartInfo.FileName = Paths.Combine(editorSecurityTool, "tools", "");
