@@ -308,10 +308,10 @@ namespace UnityEditor.Android
 
             // None and All are skipped. Each remaining flag is tested on its own against both the
             // target mask and the device mask.
-            var enumValue = Enum.GetValues(typeof(AndroidArchitecture)).Cast<AndroidArchitecture>().Where(a =>
+            var architectures = Enum.GetValues(typeof(AndroidArchitecture)).Cast<AndroidArchitecture>().Where(a =>
                 a != AndroidArchitecture.None && a != AndroidArchitecture.All);
 
-            foreach (var arch in enumValue)
+            foreach (var arch in architectures)
             {
                 if (((targetArchitectures) & arch) != 0)
                 {

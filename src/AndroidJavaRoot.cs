@@ -142,27 +142,27 @@ namespace UnityEditor.Android
                 var newerVersionRegex = new Regex("version \"(\\d+)", RegexOptions.Multiline);
 
                 // Stays 0 when neither pattern matches, which is then reported as version '0'.
-                var match = 0;
-                var m1 = olderVersionRegex.Match(versionString);
-                if (m1.Success)
+                var majorVersion = 0;
+                var olderMatch = olderVersionRegex.Match(versionString);
+                if (olderMatch.Success)
                 {
-                    match = System.Convert.ToInt32(m1.Groups[1].Value);
+                    majorVersion = System.Convert.ToInt32(olderMatch.Groups[1].Value);
                 }
                 else
                 {
-                    var m2 = newerVersionRegex.Match(versionString);
-                    if (m2.Success)
+                    var newerMatch = newerVersionRegex.Match(versionString);
+                    if (newerMatch.Success)
                     {
-                        match = System.Convert.ToInt32(m2.Groups[1].Value);
+                        majorVersion = System.Convert.ToInt32(newerMatch.Groups[1].Value);
                     }
                 }
 
                 // Only major version 8 with "64-Bit" somewhere in the output is accepted. A 32-bit
                 // 8 or any other version returns an error text.
-                if (match == 8 && versionString.Contains("64-Bit"))
+                if (majorVersion == 8 && versionString.Contains("64-Bit"))
                     return null;
 
-                return string.Format("Incompatible Java version '{0}'.", match);
+                return string.Format("Incompatible Java version '{0}'.", majorVersion);
             }
             catch
             {

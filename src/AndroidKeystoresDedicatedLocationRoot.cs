@@ -12,7 +12,7 @@ namespace UnityEditor.Android
         private static AndroidKeystoresDedicatedLocationRoot s_Instance;
         private string m_Path;
 
-        private string m_DefaultLocation
+        private string DefaultLocation
         {
             get { return Utils.HomeDirectory; }
         }
@@ -41,14 +41,14 @@ namespace UnityEditor.Android
                 // Cached after the first read. ReadDirectoryPreference already falls back to the
                 // home folder when the key is missing.
                 if (m_Path == null)
-                    m_Path = ReadDirectoryPreference() ?? m_DefaultLocation;
+                    m_Path = ReadDirectoryPreference() ?? DefaultLocation;
                 return m_Path;
             }
             set
             {
                 // Null resets to the home folder. The value is stored unvalidated, with
                 // Unity-style separators.
-                m_Path = value ?? m_DefaultLocation;
+                m_Path = value ?? DefaultLocation;
                 WriteDirectoryPreference(m_Path);
             }
         }
@@ -56,7 +56,7 @@ namespace UnityEditor.Android
         public string Browse(string directory)
         {
             if (string.IsNullOrEmpty(directory))
-                directory = m_DefaultLocation;
+                directory = DefaultLocation;
             // Without a human at the controls, no dialog opens, and the start folder (home when
             // empty) is returned as is.
             if (!InternalEditorUtility.isHumanControllingUs)
@@ -69,12 +69,12 @@ namespace UnityEditor.Android
 
         public string GetDefaultDirectory()
         {
-            return m_DefaultLocation;
+            return DefaultLocation;
         }
 
         public string ReadDirectoryPreference()
         {
-            return EditorPrefs.GetString(DirectoryPreferenceKey, m_DefaultLocation);
+            return EditorPrefs.GetString(DirectoryPreferenceKey, DefaultLocation);
         }
 
         public void WriteDirectoryPreference(string directory)
@@ -86,7 +86,7 @@ namespace UnityEditor.Android
         {
             // Only the stored preference changes; a Path already read keeps its cached value in
             // this session.
-            EditorPrefs.SetString(DirectoryPreferenceKey, m_DefaultLocation);
+            EditorPrefs.SetString(DirectoryPreferenceKey, DefaultLocation);
         }
     }
 }

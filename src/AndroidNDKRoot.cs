@@ -96,8 +96,8 @@ namespace UnityEditor.Android
             var result = base.ValidateWithErrorMessage(directory);
             if (!string.IsNullOrEmpty(result))
                 return result;
-            var packageXmlPath = AndroidComponentProperties.Read(directory);
-            if (packageXmlPath == null)
+            var componentProperties = AndroidComponentProperties.Read(directory);
+            if (componentProperties == null)
             {
                 // Without the package properties, try to recognize the NDK
                 // version from the first line of RELEASE.TXT.
@@ -105,9 +105,9 @@ namespace UnityEditor.Android
                 try
                 {
                     var releaseTextPath = Path.Combine(directory, "RELEASE.TXT");
-                    using (var releasetTextFile = File.OpenText(releaseTextPath))
+                    using (var releaseTextFile = File.OpenText(releaseTextPath))
                     {
-                        var line = releasetTextFile.ReadLine();
+                        var line = releaseTextFile.ReadLine();
                         if (!string.IsNullOrEmpty(line))
                         {
                             // A first line such as "r16b" only turns the generic failure into a
@@ -130,11 +130,11 @@ namespace UnityEditor.Android
             }
             // The description must equal "Android NDK" exactly. It is checked before the revision,
             // so unrelated packages get the generic message.
-            if (packageXmlPath.PackageDescription != k_PackageDescription)
+            if (componentProperties.PackageDescription != k_PackageDescription)
                 return "Unable to detect " + ShortName + " in the selected directory.";
-            if (packageXmlPath.PackageRevision != k_PackageRevision)
+            if (componentProperties.PackageRevision != k_PackageRevision)
                 return string.Format("{0} {1} detected. Unity requires {2} {3} ({4}).",
-                    ShortName, packageXmlPath.PackageRevision, ShortName,
+                    ShortName, componentProperties.PackageRevision, ShortName,
                     VersionString, k_PackageRevision);
             return null;
         }

@@ -15,7 +15,7 @@ namespace UnityEditor.Android
 		/// </summary>
 		private static string bundleToolJarPath = null;
 
-		static string apksName(string stagingArea)
+		static string apksPath(string stagingArea)
 		{
 			return Paths.Combine(stagingArea, "bundle.apks");
 		}
@@ -46,7 +46,7 @@ namespace UnityEditor.Android
 		{
 			// The .apks path is fixed per staging area, so BuildApks, InstallApks and
 			// CheckApksSize all agree on it without passing it around.
-			string apks = apksName(stagingArea);
+			string apks = apksPath(stagingArea);
 
 			// We have already built the AAB and can avoid a second run of the bundletool.
 			// Note that we need to run the build again if the apks file get removed by the user.
@@ -105,7 +105,7 @@ namespace UnityEditor.Android
 		                                 AndroidDevice device,
 		                                 Action<string> progress = null)
 		{
-			string apks = apksName(stagingArea);
+			string apks = apksPath(stagingArea);
 
 			if (!File.Exists(apks))
 				throw new BundleToolException("Can't find APKs to install " + apks);
@@ -124,7 +124,7 @@ namespace UnityEditor.Android
 		public static Tuple<int, int> CheckApksSize(AndroidJavaTools javaTools, string stagingArea,
 		                                   Action<string> progress = null)
 		{
-			string apks = apksName(stagingArea);
+			string apks = apksPath(stagingArea);
 
 			if (!File.Exists(apks))
 				throw new BundleToolException("Can't find APKs to check size " + apks);

@@ -91,8 +91,8 @@ namespace UnityEditor.Android
 
 		private static string RemoveApplicationId(string contents)
 		{
-			string unityPlayerActivityAction = "applicationId '**APPLICATIONID**'";
-			return contents.Replace(unityPlayerActivityAction, "");
+			string applicationIdLine = "applicationId '**APPLICATIONID**'";
+			return contents.Replace(applicationIdLine, "");
 		}
 
 		private static string RemoveSplitsMacros(string contents)

@@ -186,7 +186,7 @@ namespace UnityEditor.Android
 				var searchType = split.Length == 3 ? SearchType.Available : SearchType.Installed;
 
 				// number of columns depends on available or installed due to available not having a location column.
-				var basecore = searchType == SearchType.Available ? 3 : 4;
+				var columnCount = searchType == SearchType.Available ? 3 : 4;
 
 				// filter out non-valid data: 
 				// "----------|-------|-------------|-------" header separator
@@ -195,7 +195,7 @@ namespace UnityEditor.Android
 				var digitcheck = new Regex(@"\d+\b"); // trailing b is for word bourndary
 				// && binds tighter than ||, so a line is dropped when it has the wrong column
 				// count or its second column holds no digit.
-				if (split.Length >= 2 && !digitcheck.IsMatch(split[1]) || split.Length != basecore)
+				if (split.Length >= 2 && !digitcheck.IsMatch(split[1]) || split.Length != columnCount)
 				{
 					// Nulls out the caller's array entry, so the array is changed in place.
 					packageList[l] = null;

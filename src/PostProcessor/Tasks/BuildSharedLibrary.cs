@@ -114,10 +114,10 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         private static void Compile(PostProcessorContext context, AndroidNDKTools ndk, AndroidTargetDeviceType deviceType, string source, string obj)
         {
-            var filter = new System.Text.StringBuilder();
-            filter.AppendFormat("-o \"{0}\"\n", obj.Replace('\\', '/'));
-            filter.AppendFormat("-c \"{0}\"\n", source.Replace('\\', '/'));
-            var rsp = GetResponseFile(context, ndk, deviceType, true, "compile", Path.GetFileNameWithoutExtension(source), filter.ToString());
+            var prefix = new System.Text.StringBuilder();
+            prefix.AppendFormat("-o \"{0}\"\n", obj.Replace('\\', '/'));
+            prefix.AppendFormat("-c \"{0}\"\n", source.Replace('\\', '/'));
+            var rsp = GetResponseFile(context, ndk, deviceType, true, "compile", Path.GetFileNameWithoutExtension(source), prefix.ToString());
             // Passing "@file" lets clang read its arguments from the response file rather than
             // from a long command line.
             Command.Run(ndk.Clang, string.Format("@\"{0}\"", rsp), null, string.Format("Failed to compile '{0}'.", Path.GetFileName(source)));
@@ -142,11 +142,11 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             var commonStaticLibPath = Paths.Combine(commonStaticLibsPath, deviceType.ABI);
             sources.Add(Paths.Combine(commonStaticLibPath, "libunityexternal.a"));
 
-            var filter = new System.Text.StringBuilder();
-            filter.AppendFormat("--output=\"{0}\"\n", libUnity);
+            var prefix = new System.Text.StringBuilder();
+            prefix.AppendFormat("--output=\"{0}\"\n", libUnity);
             foreach (var source in sources)
-                filter.AppendFormat("\"{0}\"\n", source.Replace('\\', '/'));
-            var rsp = GetResponseFile(context, ndk, deviceType, false, "link", "libunity", filter.ToString());
+                prefix.AppendFormat("\"{0}\"\n", source.Replace('\\', '/'));
+            var rsp = GetResponseFile(context, ndk, deviceType, false, "link", "libunity", prefix.ToString());
             Command.Run(ndk.Clang, "@\"" + rsp + "\"", null, string.Format("Failed to link '{0}'.", Path.GetFileName(libUnity)));
 
             return libUnity;
@@ -166,10 +166,10 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
             // Outside developer mode both names point to the .sym.so path. The second objcopy then
             // rewrites that file in place, and no .dbg.so is kept.
-            var symbolsFile1 = Path.Combine(symbolsPath, name + ".dbg.so").Replace('\\', '/');
-            var symbolsFile2 = Path.Combine(symbolsPath, name + ".sym.so").Replace('\\', '/');
+            var debugSymbolsFile = Path.Combine(symbolsPath, name + ".dbg.so").Replace('\\', '/');
+            var symbolsFile = Path.Combine(symbolsPath, name + ".sym.so").Replace('\\', '/');
             if (!Unsupported.IsDeveloperMode())
-                symbolsFile1 = symbolsFile2;
+                debugSymbolsFile = symbolsFile;
 
             // Development players lose only their debug sections. Otherwise strip runs with no
             // options and removes all symbols.
@@ -183,16 +183,16 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             var note = Path.Combine(commonStaticLibsPath, "note_unity").Replace('\\', '/');
 
             // extract
-            Command.Run(objcopy, string.Format("--only-keep-debug \"{0}\" \"{1}\"", file, symbolsFile1), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(symbolsFile1)));
+            Command.Run(objcopy, string.Format("--only-keep-debug \"{0}\" \"{1}\"", file, debugSymbolsFile), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(debugSymbolsFile)));
 
             // dbg split
-            Command.Run(objcopy, string.Format("--strip-debug \"{0}\" \"{1}\"", symbolsFile1, symbolsFile2), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(symbolsFile2)));
+            Command.Run(objcopy, string.Format("--strip-debug \"{0}\" \"{1}\"", debugSymbolsFile, symbolsFile), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(symbolsFile)));
 
             // strip
             Command.Run(strip, string.Format("{0}\"{1}\"", args, file), null, string.Format("Failed to strip '{0}'.", Path.GetFileName(file)));
 
             // symbols lookup path
-            Command.Run(objcopy, string.Format("--add-section .note.unity=\"{0}\" --add-gnu-debuglink=\"{1}\" \"{2}\"", note, symbolsFile2, file), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(file)));
+            Command.Run(objcopy, string.Format("--add-section .note.unity=\"{0}\" --add-gnu-debuglink=\"{1}\" \"{2}\"", note, symbolsFile, file), null, string.Format("Failed to produce '{0}'.", Path.GetFileName(file)));
         }
     }
 }

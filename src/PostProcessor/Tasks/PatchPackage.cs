@@ -26,9 +26,9 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         internal static string GetScriptOnlyPath(AndroidDeviceInfo deviceInfo, string packageName)
         {
-            string internalStorageRoot = deviceInfo.Device.ExternalStorageRoot;
+            string externalStorageRoot = deviceInfo.Device.ExternalStorageRoot;
             // Due to it being not possible to exec create directory on /sdcard/ folder, just use the /sdcard/Android/data/<packageName>/cache folder
-            return internalStorageRoot + "/Android/data/" + packageName + "/cache/ScriptOnly";
+            return externalStorageRoot + "/Android/data/" + packageName + "/cache/ScriptOnly";
         }
 
         internal static string GetScriptOnlyNativePath(string packageName)
@@ -41,24 +41,24 @@ namespace UnityEditor.Android.PostProcessor.Tasks
         {
             String monoDirPath = Paths.Combine(stagingArea, "assets", "bin", "Data", "Managed");
             // Only the top level of Managed is listed; Mono builds copy no subdirectories.
-            string[] all_managedFiles = Directory.GetFiles(monoDirPath);
+            string[] allManagedFiles = Directory.GetFiles(monoDirPath);
 
             // Copy mono library
             // extract list of assemblies from compilation pipeline and convert these to 
             // the managed files that should have been built
-            string[] assemblyPaths = CompilationPipeline.GetAssemblies().Select(a => a.name).ToArray();
+            string[] assemblyNames = CompilationPipeline.GetAssemblies().Select(a => a.name).ToArray();
 
             Directory.CreateDirectory(Path.Combine(destinationPath, "Managed"));
 
             // only copy those managed files used to build for this assembly
             // avoids including assemblies built previously but no longer used
-            foreach (var managedfile in all_managedFiles)
+            foreach (var managedfile in allManagedFiles)
             {
                 string file = Path.GetFileName(managedfile);
 
                 // Matches on the file name without its extension, so Foo.dll is kept only if the
                 // pipeline has an assembly named Foo. The comparison is case-sensitive.
-                if (!assemblyPaths.Contains(Path.GetFileNameWithoutExtension(file)))
+                if (!assemblyNames.Contains(Path.GetFileNameWithoutExtension(file)))
                 {
                     continue;
                 }
@@ -72,9 +72,9 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             String il2cppDirPath = Paths.Combine(stagingArea, "assets", "bin", "Data", "Managed");
 
             // Managed assemblies + global-metadata.
-            string[] all_managedFiles = Directory.GetFiles(il2cppDirPath, "*.*", SearchOption.AllDirectories);
+            string[] allManagedFiles = Directory.GetFiles(il2cppDirPath, "*.*", SearchOption.AllDirectories);
             // Includes subdirectories so that metadata stored below Managed is pushed too.
-            filesToCopy.AddRange(all_managedFiles);
+            filesToCopy.AddRange(allManagedFiles);
 
             // Native libil2cpp.
             var target = PlayerSettings.Android.targetArchitectures;
@@ -146,8 +146,8 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                     // Keeps only the directory part relative to the source root. For example,
                     // <src>/libs/arm64-v8a/libil2cpp.so becomes <nativeDest>/libs/arm64-v8a. The
                     // set runs mkdir once per directory.
-                    var targetFileName = Path.Combine(nativeDestPath, file.Substring(nativeLibrariesSrcPath.Length + 1, file.Length - nativeLibrariesSrcPath.Length - 1 - fileName.Length - 1));
-                    destinations.Add(targetFileName.Replace("\\", "/"));
+                    var targetDirectory = Path.Combine(nativeDestPath, file.Substring(nativeLibrariesSrcPath.Length + 1, file.Length - nativeLibrariesSrcPath.Length - 1 - fileName.Length - 1));
+                    destinations.Add(targetDirectory.Replace("\\", "/"));
                 }
 
                 // create multiple directories
@@ -191,16 +191,16 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             // patch.config.
             File.WriteAllText(Path.Combine(newAssemblyTempPath, "patch.config"), "patchDate=" + DateTime.UtcNow.Ticks);
             var scriptingBackend = context.Get<ScriptingImplementation>("ScriptingBackend");
-            string ScriptingBackendTag = "";
+            string scriptingBackendTag = "";
             // Any other backend throws before any device is touched.
             if (scriptingBackend == ScriptingImplementation.Mono2x)
             {
-                ScriptingBackendTag = "mono";
+                scriptingBackendTag = "mono";
                 CopyMonoFiles(stagingArea, newAssemblyTempPath);
             }
             else if (scriptingBackend == ScriptingImplementation.IL2CPP)
             {
-                ScriptingBackendTag = "il2cpp";
+                scriptingBackendTag = "il2cpp";
                 CopyIl2cppFiles(stagingArea, newAssemblyTempPath, nativeLibrariesTempPath);
             }
             else
@@ -216,7 +216,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
                 var deviceInfo = new AndroidDeviceInfo(mainContext.ADB, (string)deploymentTargets[i]);
                 var packageName = context.Get<string>("PackageName");
-                var scriptOnlyPathDest = PrepareDestinationPath(GetScriptOnlyPath(deviceInfo, packageName), ScriptingBackendTag);
+                var scriptOnlyPathDest = PrepareDestinationPath(GetScriptOnlyPath(deviceInfo, packageName), scriptingBackendTag);
 
                 try
                 {
@@ -233,7 +233,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
                 // Native libraries are pushed only for IL2CPP, per device, after its assemblies.
                 if (scriptingBackend == ScriptingImplementation.IL2CPP)
-                    CopyNativeLibrariesToDevice(deviceInfo, packageName, ScriptingBackendTag, nativeLibrariesTempPath);
+                    CopyNativeLibrariesToDevice(deviceInfo, packageName, scriptingBackendTag, nativeLibrariesTempPath);
             }
         }
     }

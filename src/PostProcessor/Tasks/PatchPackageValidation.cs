@@ -26,7 +26,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
         {
             var targetArchitectures = PlayerSettings.Android.targetArchitectures;
             // Comma-separated names of the selected architectures, used only in the error message.
-            string targetedArchitectures = String.Join(", ",
+            string targetArchitectureNames = String.Join(", ",
                 AndroidDevice.DeviceTypes.Where(m => (targetArchitectures & m.TargetArchitecture) != 0).Select(m => m.Architecture).ToArray());
 
             foreach (var dt in AndroidDevice.DeviceTypes)
@@ -39,7 +39,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                     throw new BuildFailedException("Application " +
                                                    PlayerSettings.applicationIdentifier +
                                                    " expects CPU architecture " + dt.Architecture +
-                                                   ", but you have only '" + targetedArchitectures + "' selected, " +
+                                                   ", but you have only '" + targetArchitectureNames + "' selected, " +
                                                    packageLibPath + " on " + device.Id +
                                                    " contents: " + packageLibContents);
             }

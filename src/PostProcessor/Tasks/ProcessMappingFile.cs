@@ -29,16 +29,16 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             // Low two bits hold the release minification mode and the higher bits the development
             // mode; only mode 1 produces a mapping file here.
             int releaseMinification = minification & 3;
-            int development_minification = minification >> 2;
+            int developmentMinification = minification >> 2;
 
             // The && binds tighter than ||, so each half tests only its own build type.
-            if (developmentPlayer && (development_minification != 1) || (!developmentPlayer && (releaseMinification != 1)))
+            if (developmentPlayer && (developmentMinification != 1) || (!developmentPlayer && (releaseMinification != 1)))
                 return;
             string mappingFilePath = Paths.Combine("Temp", "gradleOut", "launcher", "build", "outputs", "mapping", developmentPlayer ? "debug" : "release", "mapping.txt");
             string installPath = context.Get<string>("InstallPath");
             string mappingFileNamePre = "";
-            bool shouldBuildFatAPK = context.Get<bool>("BuildApkPerCpuArchitecture");
-            if(!shouldBuildFatAPK)
+            bool buildApkPerCpuArchitecture = context.Get<bool>("BuildApkPerCpuArchitecture");
+            if(!buildApkPerCpuArchitecture)
             {
                 // Add name of build file to the mapping file name to distinguish between different mapping files
                 mappingFileNamePre = Path.GetFileNameWithoutExtension(installPath) + "_";
