@@ -30,8 +30,7 @@ namespace UnityEditor.Android
 
             EditorGUI.BeginChangeCheck();
 
-            var index = Array.IndexOf((int[])TextureImportPlatformSettings.kAndroidETC2FallbackOverrideValues, (int)platformSettings.androidETC2FallbackOverride);
-            var selectedValue = index;
+            var selectedValue = Array.IndexOf(TextureImportPlatformSettings.kAndroidETC2FallbackOverrideValues, (int)platformSettings.androidETC2FallbackOverride);
             // A stored override that is missing from the value list gives -1, and the popup then
             // shows the first entry.
             if (selectedValue < 0)

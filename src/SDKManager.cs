@@ -66,7 +66,7 @@ namespace UnityEditor.Android
 
 			// The result is discarded; the call is made for its side effect of initialising the
 			// Java tools instance.
-			var _ = AndroidJavaTools.GetInstance();
+			AndroidJavaTools.GetInstance();
 
 			m_AvailableComponents.Clear();
 			m_InstalledComponents.Clear();

@@ -19,7 +19,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
         public void Execute(PostProcessorContext context)
         {
             var backend = context.Get<ScriptingImplementation>("ScriptingBackend");
-            if((int)backend != (int)ScriptingImplementation.Mono2x)
+            if(backend != ScriptingImplementation.Mono2x)
                 return;
 
             var buildTarget = context.Get<BuildTarget>("BuildTarget");

@@ -113,8 +113,8 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                 {
                     string toolPath = Paths.Combine(editorSecurityTool, "runtime", "");
                     toolPath = Paths.Combine(toolPath, GetMonoFolderName(PlayerSettings.scriptingRuntimeVersion), "");
-                    toolPath = Paths.Combine(toolPath, ""+name+"");
-                    string targetPathLib = Paths.Combine(stagingArea, "libs", ""+name+"");
+                    toolPath = Paths.Combine(toolPath, name);
+                    string targetPathLib = Paths.Combine(stagingArea, "libs", name);
                     string[] sourceFiles = Directory.GetFiles(toolPath);
                     foreach(string file in sourceFiles)
                     {
@@ -160,8 +160,8 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                 {
                     string toolPath = Paths.Combine(editorSecurityTool, "runtime", "");
                     toolPath = Paths.Combine(toolPath, "IL2cpp", "");
-                    toolPath = Paths.Combine(toolPath, ""+name+"");
-                    string targetPathLib = Paths.Combine(stagingArea, "libs", ""+name+"");
+                    toolPath = Paths.Combine(toolPath, name);
+                    string targetPathLib = Paths.Combine(stagingArea, "libs", name);
                     string[] sourceFiles = Directory.GetFiles(toolPath);
                     foreach(string file in sourceFiles)
                     {
