@@ -33,7 +33,7 @@ namespace UnityEditor.Android.PostProcessor
     }
 
     /// <summary>
-    /// Context keys. Each value equals the literal key that some tasks read directly.
+    /// The context keys that the postprocessor sets and the tasks read.
     /// </summary>
     internal static class Constants
     {

@@ -20,7 +20,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         public void Execute(PostProcessorContext context)
         {
-            _stagingArea = context.Get<string>("StagingArea");
+            _stagingArea = context.Get<string>(Constants.StagingArea);
 
             if (context.Get<bool>("UseObb"))
             {

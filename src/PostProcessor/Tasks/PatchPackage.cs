@@ -182,7 +182,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         public void Execute(PostProcessorContext context)
         {
-            string stagingArea = context.Get<string>("StagingArea");
+            string stagingArea = context.Get<string>(Constants.StagingArea);
             string newAssemblyTempPath = Paths.Combine(stagingArea, "PatchPackageTemp");
             string nativeLibrariesTempPath = Paths.Combine(stagingArea, "PatchPackageNativeLibsTemp");
             Directory.CreateDirectory(newAssemblyTempPath);
@@ -190,7 +190,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             // The UTC tick count changes on every build, so each push carries a distinct
             // patch.config.
             File.WriteAllText(Path.Combine(newAssemblyTempPath, "patch.config"), "patchDate=" + DateTime.UtcNow.Ticks);
-            var scriptingBackend = context.Get<ScriptingImplementation>("ScriptingBackend");
+            var scriptingBackend = context.Get<ScriptingImplementation>(Constants.ScriptingBackend);
             string scriptingBackendTag = "";
             // Any other backend throws before any device is touched.
             if (scriptingBackend == ScriptingImplementation.Mono2x)
@@ -208,7 +208,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
             var deploymentTargets = context.Get<List<DeploymentTargetId>>("DeploymentTargets");
 
-            var extension = ModuleManager.GetDeploymentTargetsExtension(BuildTargetGroup.Android, context.Get<BuildTarget>("BuildTarget"));
+            var extension = ModuleManager.GetDeploymentTargetsExtension(BuildTargetGroup.Android, context.Get<BuildTarget>(Constants.BuildTarget));
             var mainContext = (AndroidDeploymentTargetsExtension.AndroidDeploymentTargetsMainThreadContext)extension.GetMainThreadContext(true);
             for (int i = 0; i < deploymentTargets.Count; i++)
             {

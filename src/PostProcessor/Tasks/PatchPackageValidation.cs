@@ -69,9 +69,9 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         public void Execute(PostProcessorContext context)
         {
-            ScriptingImplementation scriptingBackend = context.Get<ScriptingImplementation>("ScriptingBackend");
+            ScriptingImplementation scriptingBackend = context.Get<ScriptingImplementation>(Constants.ScriptingBackend);
             var deploymentTargets = context.Get<List<DeploymentTargetId>>("DeploymentTargets");
-            var extension = ModuleManager.GetDeploymentTargetsExtension(BuildTargetGroup.Android, context.Get<BuildTarget>("BuildTarget"));
+            var extension = ModuleManager.GetDeploymentTargetsExtension(BuildTargetGroup.Android, context.Get<BuildTarget>(Constants.BuildTarget));
             var mainContext = (AndroidDeploymentTargetsExtension.AndroidDeploymentTargetsMainThreadContext)extension.GetMainThreadContext(true);
 
             for (int i = 0; i < deploymentTargets.Count; i++)

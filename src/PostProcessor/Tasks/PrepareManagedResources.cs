@@ -22,7 +22,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
         public void Execute(PostProcessorContext context)
         {
             OnProgress?.Invoke(this, "Copying managed resources");
-            string stagingArea = context.Get<string>("StagingArea");
+            string stagingArea = context.Get<string>(Constants.StagingArea);
             string stagingAreaData = context.Get<string>("StagingAreaData");
 
             string apkDataPath = Paths.Combine(stagingArea, "assets", "bin");
@@ -36,7 +36,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
             var managed = Paths.Combine(apkDataPath, "Data", "Managed");
 
-            bool development = context.Get<bool>("DevelopmentPlayer");
+            bool development = context.Get<bool>(Constants.DevelopmentPlayer);
             // .mdb debug symbols are kept only in development builds.
             if (!development)
                 CleanupMdbFiles(managed);

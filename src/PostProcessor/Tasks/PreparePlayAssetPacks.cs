@@ -39,7 +39,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
             // Must be set before any pack is built, because AddToPack and CreateBuildGradleFile
             // resolve every path against it.
-            m_StagingArea = context.Get<string>("StagingArea");
+            m_StagingArea = context.Get<string>(Constants.StagingArea);
 
             bool createCoreAssetPacks = context.Get<bool>("CreateCoreAssetPacks");
             if(createCoreAssetPacks)
@@ -228,8 +228,8 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             /// <summary>
             /// 1024 MB install-time limit; the fast-follow limit below is 512 MB.
             /// </summary>
-            private const long k_InstallTimeMaxPackSize = 1024 * 1024 * 1024; 
-            private const long k_FastFollowMaxPackSize = 512 * 1024 * 1024; 
+            private const long k_InstallTimeMaxPackSize = 1024 * k_Megabyte; 
+            private const long k_FastFollowMaxPackSize = 512 * k_Megabyte; 
 
             private AssetPackType m_CoreAssets;
             private AssetPackType m_StreamingAssets;

@@ -24,7 +24,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                 OnProgress(this, "Moving Mapping File");
 
 
-            bool developmentPlayer = context.Get<bool>("DevelopmentPlayer");
+            bool developmentPlayer = context.Get<bool>(Constants.DevelopmentPlayer);
             int minification = context.Get<int>("Minification");
             // Low two bits hold the release minification mode and the higher bits the development
             // mode; only mode 1 produces a mapping file here.
@@ -35,7 +35,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             if (developmentPlayer && (developmentMinification != 1) || (!developmentPlayer && (releaseMinification != 1)))
                 return;
             string mappingFilePath = Paths.Combine("Temp", "gradleOut", "launcher", "build", "outputs", "mapping", developmentPlayer ? "debug" : "release", "mapping.txt");
-            string installPath = context.Get<string>("InstallPath");
+            string installPath = context.Get<string>(Constants.InstallPath);
             string mappingFileNamePre = "";
             bool buildApkPerCpuArchitecture = context.Get<bool>("BuildApkPerCpuArchitecture");
             if(!buildApkPerCpuArchitecture)

@@ -18,12 +18,12 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         public void Execute(PostProcessorContext context)
         {
-            var backend = context.Get<ScriptingImplementation>("ScriptingBackend");
+            var backend = context.Get<ScriptingImplementation>(Constants.ScriptingBackend);
             if(backend != ScriptingImplementation.Mono2x)
                 return;
 
-            var buildTarget = context.Get<BuildTarget>("BuildTarget");
-            var classRegistry = context.Get<RuntimeClassRegistry>("UsedClassRegistry");
+            var buildTarget = context.Get<BuildTarget>(Constants.BuildTarget);
+            var classRegistry = context.Get<RuntimeClassRegistry>(Constants.UsedClassRegistry);
             BuildTargetGroup group = BuildPipeline.GetBuildTargetGroup(buildTarget);
             ManagedStrippingLevel managedStrippingLevel = PlayerSettings.GetManagedStrippingLevel(group);
             BuildReport buildReport = context.Get<BuildReport>("BuildReport");

@@ -34,8 +34,8 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
         public void Execute(PostProcessorContext context)
         {
-            var backend = context.Get<ScriptingImplementation>("ScriptingBackend");
-            targetArchitectures = context.Get<AndroidArchitecture>("TargetArchitectures");
+            var backend = context.Get<ScriptingImplementation>(Constants.ScriptingBackend);
+            targetArchitectures = context.Get<AndroidArchitecture>(Constants.TargetArchitectures);
             // No target architecture means there are no native libs folders to fill, so the task
             // does nothing.
             if(targetArchitectures == AndroidArchitecture.None)
@@ -43,7 +43,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             if (OnProgress != null)
                     OnProgress(this, "Generating security build");
 
-            stagingArea = context.Get<string>("StagingArea");
+            stagingArea = context.Get<string>(Constants.StagingArea);
             assetsData = Paths.Combine(stagingArea, "assets");
             assetsDataData = Paths.Combine(assetsData, "bin", "Data");
             managedDlls = Paths.Combine(assetsDataData, "Managed");

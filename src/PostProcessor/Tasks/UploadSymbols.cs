@@ -24,7 +24,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
                 OnProgress(this, "Uploading symbols to Performance Reporting service");
 
             string authToken = CrashReporting.CrashReporting.GetUsymUploadAuthToken();
-            string stagingDir = context.Get<string>("StagingArea");
+            string stagingDir = context.Get<string>(Constants.StagingArea);
             string projectSymbolsDir = Paths.Combine(stagingDir, "symbols");
 
             if (Unsupported.IsSourceBuild())
@@ -36,7 +36,7 @@ namespace UnityEditor.Android.PostProcessor.Tasks
 
                 // With engine code stripping, the unity engine symbol file is named as an explicit
                 // include pattern for the engine upload.
-                string includeEngineRegex =  context.Get<bool>("StripEngineCode") ? @"libunity\.dbg\.so$" : string.Empty;
+                string includeEngineRegex =  context.Get<bool>(Constants.StripEngineCode) ? @"libunity\.dbg\.so$" : string.Empty;
                 CrashReporting.CrashReporting.UploadSymbolsInPath(authToken, engineSymbolsDir, @"\.dbg\.so$", includeEngineRegex, true);
             }
 
