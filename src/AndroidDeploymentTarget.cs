@@ -136,19 +136,19 @@ namespace UnityEditor.Android
 			var gfxAPIs = PlayerSettings.GetGraphicsAPIs(buildTarget);
 			// Packed as major in the high 16 bits and minor in the low 16, e.g. 3.0 is 0x30000.
 			if (gfxAPIs.Contains(GraphicsDeviceType.OpenGLES3))
-				glesVersion = ((3 & 0xffff) << 16) | (0 & 0xffff);
+				glesVersion = 3 << 16;
 			// Checked after GLES3 so that when both APIs are listed the lower requirement, 2.0,
 			// wins.
 			if (gfxAPIs.Contains(GraphicsDeviceType.OpenGLES2))
-				glesVersion = ((2 & 0xffff) << 16) | (0 & 0xffff);
+				glesVersion = 2 << 16;
 
 			// The ES 3.1/3.2 requirements are only applied when GLES3 is the lowest API chosen.
 			if (glesVersion == (3 << 16))
 			{
 				if (PlayerSettings.openGLRequireES32)
-					glesVersion = ((3 & 0xffff) << 16) | (2 & 0xffff);
+					glesVersion = (3 << 16) | 2;
 				else if (PlayerSettings.openGLRequireES31 || PlayerSettings.openGLRequireES31AEP)
-					glesVersion = ((3 & 0xffff) << 16) | (1 & 0xffff);
+					glesVersion = (3 << 16) | 1;
 			}
 			return glesVersion;
 		}

@@ -46,7 +46,6 @@ namespace UnityEditor.Android.PostProcessor.Tasks
             bool findSymbols      = true;
             bool findDependencies = true;
 
-            // 0 turns progress updates off.
             checker.CollectReferences(managed, findSymbols, 0 /* progress updates off */, findDependencies);
 
             // Later tasks read the checker from the context under this key.
